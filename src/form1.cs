@@ -225,8 +225,6 @@ namespace DrariLix
         private ComboBox CB_NST_TX_RX_GAIN;
         private Label label52;
 
-        delegate void SetTextDelegate(Control ctrl, Color c, string text);
-
         public Form1()
         {
             InitializeComponent();

@@ -1,0 +1,107 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using DrariLix;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace DrariLix.Tests
+{
+    /// <summary>
+    /// Runs the real Form1 with its own message loop on a thread of the test, in a working folder
+    /// of the test's own (the ini file and the stand-in's port link live there), and drives it
+    /// through Invoke.
+    /// </summary>
+    public sealed class FormHost : IDisposable
+    {
+        public static readonly string Root;
+        public Form1 Form;
+        private readonly Thread ui;
+
+        public FormHost(string ipAddr = "127.0.0.1")
+        {
+            File.WriteAllText("dorribex_cmder.ini", "[DORRIBEX]\nIPADDR=" + ipAddr + "\n");
+            ManualResetEvent shown = new ManualResetEvent(false);
+            ui = new Thread(() =>
+            {
+                Form = new Form1();
+                Form.Shown += (s, e) => shown.Set();
+                Application.Run(Form);
+            });
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+            Assert.True(shown.WaitOne(20000), "the window did not open");
+        }
+
+        static FormHost()
+        {
+            Root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(Root, "src")))
+                Root = Path.GetDirectoryName(Root.TrimEnd('/'));
+            Environment.CurrentDirectory = Directory.CreateDirectory(Path.Combine(Root, "tests", "work")).FullName;
+        }
+
+        public T Get<T>(string name) where T : Control
+        {
+            return (T)Do(() => Form.Controls.Find(name, true).Single());
+        }
+
+        public T Do<T>(Func<T> f)
+        {
+            return (T)Form.Invoke(f);
+        }
+
+        public void Do(Action a)
+        {
+            Form.Invoke(a);
+        }
+
+        public string Text(string name)
+        {
+            return Do(() => Form.Controls.Find(name, true).Single().Text);
+        }
+
+        public void Click(string name)
+        {
+            Button b = Get<Button>(name);
+            Form.BeginInvoke(new Action(b.PerformClick));
+        }
+
+        /// <summary>Calls a control's protected On... method, so that its wired handlers run.</summary>
+        public void Raise(string name, string method, EventArgs e)
+        {
+            Control c = Get<Control>(name);
+            Do(() => c.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { e.GetType() }, null).Invoke(c, new object[] { e }));
+        }
+
+        public static void WaitFor(Func<bool> cond, int ms = 15000)
+        {
+            for (int t = 0; !cond(); t += 50)
+            {
+                Assert.True(t < ms, "timed out waiting");
+                Thread.Sleep(50);
+            }
+        }
+
+        /// <summary>Waits for a message box, closes it and gives its text.</summary>
+        public string CloseMessageBox()
+        {
+            Form box = null;
+            WaitFor(() => (box = Do(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != Form))) != null);
+            string text = (string)box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(box);
+            box.Invoke(new Action(box.Close));
+            return text;
+        }
+
+        public void Dispose()
+        {
+            if (ui.IsAlive)
+                Form.BeginInvoke(new Action(Form.Close));
+            ui.Join(20000);
+        }
+    }
+}

@@ -75,12 +75,11 @@ namespace DrariLix
         }
 
         /// <summary>
-        /// Marks all parameters for re-sending and turns the run button green so the pending change
-        /// is visible.
+        /// Turns the run button green so the pending change is visible. Only the changed settings
+        /// are re-sent; a full resend is asked for by a tab change or a new connection.
         /// </summary>
         private void set_test_params_chagned()
         {
-            gSetAllParams2Tetser = true;
             BT_RUN_MP_TEST.BackColor = Color.PaleGreen;
         }
 
@@ -158,8 +157,7 @@ namespace DrariLix
         }
 
         /// <summary>
-        /// Each handler below sets its own changed flag, then marks the whole parameter set for
-        /// re-sending.
+        /// Each handler below sets its own changed flag, then marks the change on the run button.
         /// </summary>
         private void NUM_DUT_POW_ValueChanged(object sender, EventArgs e)
         {

@@ -10,4 +10,4 @@ coproc STUB { exec mono stubs/bin/Debug/net48/BenchStub.exe "$@"; }
 read -r ready <&"${STUB[0]}"
 trap 'kill $STUB_PID' EXIT
 [ -n "$DISPLAY" ] || xvfb="xvfb-run -a"
-MONO_IOMAP=all $xvfb mono src/bin/Debug/net48/DrariLix.exe
+MONO_IOMAP=all $xvfb env LD_PRELOAD="$PWD/stubs/bin/Debug/net48/ptyfix.so" mono src/bin/Debug/net48/DrariLix.exe

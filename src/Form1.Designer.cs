@@ -42,6 +42,7 @@ namespace DrariLix
 
             RTB_RESULT = Add(right, new RichTextBox(), "", 4, 62, 458, 298);
             RTB_RESULT.Visible = false;
+            RTB_RESULT.WordWrap = false;
             PN_MFG_WINDOW = Add(right, new Panel(), "", 4, 62, 458, 298);
             DGRID_MFG = new DataGridView();
             DGRID_MFG.Dock = DockStyle.Fill;

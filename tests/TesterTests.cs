@@ -7,7 +7,7 @@ namespace DrariLix.Tests
 {
     public class TesterTests
     {
-        public static void Connect(FormHost host)
+        internal static void Connect(FormHost host)
         {
             host.Click("BT_CONNECT");
             FormHost.WaitFor(() => host.Text("BT_CONNECT") == "DISCONNECT");

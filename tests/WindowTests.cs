@@ -10,10 +10,10 @@ namespace DrariLix.Tests
         [Fact]
         public void Start_reads_the_ip_from_the_ini_and_closing_writes_the_edited_ip_back()
         {
-            using (FormHost host = new FormHost("10.1.2.3"))
+            using (FormHost host = new FormHost("127.0.0.9"))
             {
                 Assert.Contains("(Ver1.010)", host.Do(() => host.Form.Text));
-                Assert.Equal("10.1.2.3", host.Text("TB_SERVER_IP"));
+                Assert.Equal("127.0.0.9", host.Text("TB_SERVER_IP"));
                 Assert.Equal("RUN", host.Text("BT_RUN_MP_TEST"));
                 Assert.False(host.Get<Button>("BT_CON_SERIAL").Enabled);
                 host.Do(() => host.Get<TextBox>("TB_SERVER_IP").Text = "127.0.0.1");
@@ -28,7 +28,7 @@ namespace DrariLix.Tests
             ini file = new ini();
             file.INIFile("test.ini");
             Assert.Equal("", file.IniReadValue("DORRIBEX", "IPADDR"));
-            file.IniWriteValue("DORRIBEX", "IPADDR", "10.0.0.1");
+            file.IniWriteValue("DORRIBEX", "IPADDR", "127.0.0.9");
             File.AppendAllText("test.ini", "[OTHER]\nIPADDR=9\n");
             file.IniWriteValue("DORRIBEX", "IPADDR", "127.0.0.1");
             file.IniWriteValue("DORRIBEX", "MODEL", "B");

@@ -57,12 +57,14 @@ namespace BenchStub
                     foreach (char c in Encoding.ASCII.GetString(buf, 0, n))
                     {
                         if (c != '\n')
-                            line.Append(c);
-                        else if (line.ToString().Trim().Length > 0)
                         {
-                            Dut(line.ToString().Trim(), send);
-                            line.Clear();
+                            line.Append(c);
+                            continue;
                         }
+                        string cmd = line.ToString().Trim();
+                        line.Clear();
+                        if (cmd.Length > 0)
+                            Dut(cmd, send);
                     }
             }).Start();
         }

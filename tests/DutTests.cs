@@ -36,7 +36,7 @@ namespace DrariLix.Tests
             {
                 OpenPort(host);
                 Assert.Contains("AT+TCONF=?\n+TCONF=868100000:14:125:7:4/5:0:0\r\nOK", host.Text("RTB_DUT_LOG"));
-                Assert.Equal("COM=COM3,LAN=", host.Do(() => host.Get<StatusStrip>("statusStrip1").Items["STAT_BAR"].Text));
+                Assert.Equal("COM=COM3,LAN=", TesterTests.StatusBar(host));
                 host.Click("BT_CON_SERIAL");
                 FormHost.WaitFor(() => host.Text("BT_CON_SERIAL") == "OPEN PORT");
                 Assert.True(host.Do(() => host.Get<ComboBox>("CB_SERIAL_COMP").Enabled));

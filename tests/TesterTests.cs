@@ -13,7 +13,7 @@ namespace DrariLix.Tests
             FormHost.WaitFor(() => host.Text("BT_CONNECT") == "DISCONNECT");
         }
 
-        private static string StatusBar(FormHost host)
+        internal static string StatusBar(FormHost host)
         {
             return host.Do(() => host.Get<StatusStrip>("statusStrip1").Items["STAT_BAR"].Text);
         }

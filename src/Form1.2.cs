@@ -24,11 +24,11 @@ namespace DrariLix
             set_st_l702z();
             enable_run_button();
             SetText(RTB_RESULT, Color.Black, "\n");
-            RTB_RESULT.SelectionFont = new Font("Consolas", 11, FontStyle.Regular);
-            RTB_RESULT.SelectionBackColor = Color.LightGray;
+            this.Invoke(new Action(() => RTB_RESULT.SelectionFont = new Font("Consolas", 11, FontStyle.Regular)));
+            this.Invoke(new Action(() => RTB_RESULT.SelectionBackColor = Color.LightGray));
             SetText(RTB_RESULT, Color.Black, "\tTX POWER TEST\t\n\n");
-            RTB_RESULT.SelectionFont = new Font("Consolas", 9, FontStyle.Regular);
-            RTB_RESULT.SelectionBackColor = Color.White;
+            this.Invoke(new Action(() => RTB_RESULT.SelectionFont = new Font("Consolas", 9, FontStyle.Regular)));
+            this.Invoke(new Action(() => RTB_RESULT.SelectionBackColor = Color.White));
 
 
             SetText(RTB_RESULT, Color.Black, "\t[TEST CONDITION]\n");
@@ -232,11 +232,11 @@ namespace DrariLix
             int result_time = Environment.TickCount;
 
             SetText(RTB_RESULT, Color.Black, "\n");
-            RTB_RESULT.SelectionFont = new Font("Consolas", 11, FontStyle.Regular);
-            RTB_RESULT.SelectionBackColor = Color.LightGray;
+            this.Invoke(new Action(() => RTB_RESULT.SelectionFont = new Font("Consolas", 11, FontStyle.Regular)));
+            this.Invoke(new Action(() => RTB_RESULT.SelectionBackColor = Color.LightGray));
             SetText(RTB_RESULT, Color.Black, "\tRX SENSITIVITY TEST\t\n\n");
-            RTB_RESULT.SelectionFont = new Font("Consolas", 9, FontStyle.Regular);
-            RTB_RESULT.SelectionBackColor = Color.White;
+            this.Invoke(new Action(() => RTB_RESULT.SelectionFont = new Font("Consolas", 9, FontStyle.Regular)));
+            this.Invoke(new Action(() => RTB_RESULT.SelectionBackColor = Color.White));
 
             SetText(RTB_RESULT, Color.Black, "\t[TEST CONDITION]\n");
             SetText(RTB_RESULT, Color.Black, "\t\tFREQEUNCY\t" + NUM_NST_RX_FREQ.Text + " Mhz\n");
@@ -699,7 +699,7 @@ namespace DrariLix
                 // connected. When not connected it stays pending.
                 gSetAllParams2Tetser = false;
             }
-            set_run_btn_color();
+            this.Invoke(new Action(set_run_btn_color));
 
         }
         private void set_run_btn_color()

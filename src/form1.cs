@@ -788,38 +788,44 @@ namespace DrariLix
 
             if (TAB_MAIN.SelectedTab == TAB_MFG)
             {
-                GRB_NST_MFG_DORRIBEX_PARAM.Enabled = false;
+                this.Invoke(new Action(() => GRB_NST_MFG_DORRIBEX_PARAM.Enabled = false));
 
                 auto_nst_mfg_test();
             }
             else if (TAB_NST_SUB.SelectedTab == TAB_LORA_TX_TEST)
             {
-                GRB_NST_TX_DORRIBEX_PARAM.Enabled = false;
-                GRB_TX_TEST_DUT_PARAM.Enabled = false;
-                GRB_MFG_PARAMS.Enabled = false;
+                this.Invoke(new Action(() =>
+                {
+                    GRB_NST_TX_DORRIBEX_PARAM.Enabled = false;
+                    GRB_TX_TEST_DUT_PARAM.Enabled = false;
+                    GRB_MFG_PARAMS.Enabled = false;
+                }));
 
                 auto_nst_tx_test();
             }
             else if (TAB_NST_SUB.SelectedTab == TAB_LORA_RX_TEST)
             {
-                GRB_MFG_PARAMS.Enabled = false;
-                GRB_NST_RX_DORRIBEX_PARAM.Enabled = false;
+                this.Invoke(new Action(() =>
+                {
+                    GRB_MFG_PARAMS.Enabled = false;
+                    GRB_NST_RX_DORRIBEX_PARAM.Enabled = false;
+                }));
                 auto_nst_rx_test();
             }
 
-            BT_CONNECT.Enabled = true;
+            this.Invoke(new Action(() => BT_CONNECT.Enabled = true));
         }
 
         void auto_nst_mfg_test()
         {
-            DGRID_MFG.Rows.Clear();
+            this.Invoke(new Action(() => DGRID_MFG.Rows.Clear()));
 
             query_dorribex_cmd("EXEC:NST:MFG:RUN");
             enable_run_button();
 
             mp_testing_stop_flag = false;
 
-            LB_MFG_STAT.Text = "";
+            this.Invoke(new Action(() => LB_MFG_STAT.Text = ""));
 
             int listCount = 0;
             string rxStr = "";
@@ -854,23 +860,23 @@ namespace DrariLix
                     // STOP is checked before the other states, and it ends the whole test.
                     if (rxStr.Contains("STOP"))
                     {
-                        LB_MFG_STAT.Text = "STOP";
+                        this.Invoke(new Action(() => LB_MFG_STAT.Text = "STOP"));
                         mfvState = MFG_STOP;
                         break;
                     }
                     else if (rxStr.Contains("BUSY"))
                     {
-                        LB_MFG_STAT.Text = "BUSY";
+                        this.Invoke(new Action(() => LB_MFG_STAT.Text = "BUSY"));
                         mfvState = MFG_BUSY;
                     }
                     else if (rxStr.Contains("WAIT_REPORT"))
                     {
-                        LB_MFG_STAT.Text = "WAIT_REPORT";
+                        this.Invoke(new Action(() => LB_MFG_STAT.Text = "WAIT_REPORT"));
                         mfvState = MFG_WAIT_R;
                     }
                     else if (rxStr.Contains("IDLE"))
                     {
-                        LB_MFG_STAT.Text = "IDLE";
+                        this.Invoke(new Action(() => LB_MFG_STAT.Text = "IDLE"));
                         // IDLE records no row. The outer loop starts timing again and waits for
                         // the next device.
                         sameDataCount = 0;
@@ -879,7 +885,7 @@ namespace DrariLix
                     }
                     else if (rxStr.Contains("PASS"))
                     {
-                        LB_MFG_STAT.Text = "PASS";
+                        this.Invoke(new Action(() => LB_MFG_STAT.Text = "PASS"));
                         // A sameDataCount of 1 marks a verdict that must be written to the grid
                         // exactly once.
                         sameDataCount = 1;
@@ -888,14 +894,14 @@ namespace DrariLix
                     }
                     else if (rxStr.Contains("FAIL"))
                     {
-                        LB_MFG_STAT.Text = "FAIL";
+                        this.Invoke(new Action(() => LB_MFG_STAT.Text = "FAIL"));
                         sameDataCount = 1;
                         mfvState = MFG_FAIL;
                         break;
                     }
                     else if (rxStr.Contains("TIME_OUT"))
                     {
-                        LB_MFG_STAT.Text = "TIME_OUT";
+                        this.Invoke(new Action(() => LB_MFG_STAT.Text = "TIME_OUT"));
                         sameDataCount = 1;
                         mfvState = MFG_TO;
                         break;
@@ -930,54 +936,57 @@ namespace DrariLix
 
                     string str_dut_sn = query_dorribex_cmd("READ:NST:MFG:DUT_INFO?");
 
-                    LB_MFG_STAT.Text = "#" + (listCount + 1).ToString() + " POW=" + str_pow.ToString() + " PER=" + per_num.ToString();
+                    this.Invoke(new Action(() => LB_MFG_STAT.Text = "#" + (listCount + 1).ToString() + " POW=" + str_pow.ToString() + " PER=" + per_num.ToString()));
                     DataTable dt = new DataTable();
 
-                    if (mfvState == MFG_TO)
+                    this.Invoke(new Action(() =>
                     {
-                        // A time-out row shows dashes in place of power and PER.
-                        DGRID_MFG.Rows.Add(new object[] { listCount, str_time, str_dut_sn, "---", "---", "TIME OUT" });
-                    }
-                    else
-                    {
-                        DGRID_MFG.Rows.Add(new object[] { listCount, str_time, str_dut_sn, str_pow, str_per, rxStr });
-                    }
+                        if (mfvState == MFG_TO)
+                        {
+                            // A time-out row shows dashes in place of power and PER.
+                            DGRID_MFG.Rows.Add(new object[] { listCount, str_time, str_dut_sn, "---", "---", "TIME OUT" });
+                        }
+                        else
+                        {
+                            DGRID_MFG.Rows.Add(new object[] { listCount, str_time, str_dut_sn, str_pow, str_per, rxStr });
+                        }
 
-                    int lastRowIdx = DGRID_MFG.Rows.Count - 1;
+                        int lastRowIdx = DGRID_MFG.Rows.Count - 1;
 
-                    DGRID_MFG.FirstDisplayedScrollingRowIndex = lastRowIdx;
+                        DGRID_MFG.FirstDisplayedScrollingRowIndex = lastRowIdx;
 
-                    // The grid is cleared at the start, and exactly one row is added per verdict.
-                    // Row index listCount is therefore the row just added.
-                    DataGridViewRow row = DGRID_MFG.Rows[listCount];
-                    // Verdict field color
-                    if (rxStr.Contains("PASS"))
-                    {
-                        row.Cells[MFG_VRD_POS].Style.BackColor = Color.White;
-                        row.Cells[MFG_VRD_POS].Style.ForeColor = Color.Blue;
-                    }
-                    else if (rxStr.Contains("FAIL"))
-                    {
-                        row.Cells[MFG_VRD_POS].Style.BackColor = Color.Red;
-                        row.Cells[MFG_VRD_POS].Style.ForeColor = Color.White;
-                    }
-                    else if (rxStr.Contains("TIME_OUT"))
-                    {
-                        row.Cells[MFG_VRD_POS].Style.BackColor = Color.White;
-                        row.Cells[MFG_VRD_POS].Style.ForeColor = Color.Red;
-                    }
+                        // The grid is cleared at the start, and exactly one row is added per verdict.
+                        // Row index listCount is therefore the row just added.
+                        DataGridViewRow row = DGRID_MFG.Rows[listCount];
+                        // Verdict field color
+                        if (rxStr.Contains("PASS"))
+                        {
+                            row.Cells[MFG_VRD_POS].Style.BackColor = Color.White;
+                            row.Cells[MFG_VRD_POS].Style.ForeColor = Color.Blue;
+                        }
+                        else if (rxStr.Contains("FAIL"))
+                        {
+                            row.Cells[MFG_VRD_POS].Style.BackColor = Color.Red;
+                            row.Cells[MFG_VRD_POS].Style.ForeColor = Color.White;
+                        }
+                        else if (rxStr.Contains("TIME_OUT"))
+                        {
+                            row.Cells[MFG_VRD_POS].Style.BackColor = Color.White;
+                            row.Cells[MFG_VRD_POS].Style.ForeColor = Color.Red;
+                        }
 
-                    // Power field color
-                    if (pow_num >= (double)NUM_MFG_POW_DCRI.Value && pow_num <= (double)NUM_MFG_POW_UCRI.Value)
-                        row.Cells[MFG_POW_POS].Style.ForeColor = Color.Blue;
-                    else
-                        row.Cells[MFG_POW_POS].Style.ForeColor = Color.Red;
+                        // Power field color
+                        if (pow_num >= (double)NUM_MFG_POW_DCRI.Value && pow_num <= (double)NUM_MFG_POW_UCRI.Value)
+                            row.Cells[MFG_POW_POS].Style.ForeColor = Color.Blue;
+                        else
+                            row.Cells[MFG_POW_POS].Style.ForeColor = Color.Red;
 
-                    // Per field color
-                    if (per_num <= (double)NUM_MFG_PER_CRI.Value)
-                        row.Cells[MFG_PER_POS].Style.ForeColor = Color.Blue;
-                    else
-                        row.Cells[MFG_PER_POS].Style.ForeColor = Color.Red;
+                        // Per field color
+                        if (per_num <= (double)NUM_MFG_PER_CRI.Value)
+                            row.Cells[MFG_PER_POS].Style.ForeColor = Color.Blue;
+                        else
+                            row.Cells[MFG_PER_POS].Style.ForeColor = Color.Red;
+                    }));
 
                     listCount++;
                 }

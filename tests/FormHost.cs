@@ -39,6 +39,8 @@ namespace DrariLix.Tests
 
         static FormHost()
         {
+            // As on Windows under a debugger: a control touched from a thread other than its own throws.
+            Control.CheckForIllegalCrossThreadCalls = true;
             Root = AppDomain.CurrentDomain.BaseDirectory;
             while (!Directory.Exists(Path.Combine(Root, "src")))
                 Root = Path.GetDirectoryName(Root.TrimEnd('/'));

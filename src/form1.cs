@@ -361,9 +361,10 @@ namespace DrariLix
                     // The link to the instrument is UDP on port 5001 at both ends. Connect on a
                     // datagram socket sends nothing and only fixes the default peer, so it
                     // succeeds even with no instrument present. The *IDN? reply below is the real
-                    // presence check.
+                    // presence check; each receive waits at most 500 ms for it.
                     LocalIpEndPoint = new IPEndPoint(LocalAddress, 5001);
                     mySock = new Socket(LocalAddress.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
+                    mySock.ReceiveTimeout = 500;
                     DestAddress = IPAddress.Parse(TB_SERVER_IP.Text);
                     RemoteIpEndPoint = new IPEndPoint(DestAddress, 5001);
                     mySock.Connect(RemoteIpEndPoint);

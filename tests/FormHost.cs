@@ -33,6 +33,7 @@ namespace DrariLix.Tests
                 Application.Run(Form);
             });
             ui.SetApartmentState(ApartmentState.STA);
+            ui.IsBackground = true;
             ui.Start();
             Assert.True(shown.WaitOne(20000), "the window did not open");
         }
@@ -52,14 +53,19 @@ namespace DrariLix.Tests
             return (T)Do(() => Form.Controls.Find(name, true).Single());
         }
 
+        /// <summary>Runs f on the window's thread; a window that stays busy fails the test.</summary>
         public T Do<T>(Func<T> f)
         {
-            return (T)Form.Invoke(f);
+            if (!Form.InvokeRequired)
+                return f();
+            IAsyncResult r = Form.BeginInvoke(f);
+            Assert.True(r.AsyncWaitHandle.WaitOne(20000), "the window does not answer");
+            return (T)Form.EndInvoke(r);
         }
 
         public void Do(Action a)
         {
-            Form.Invoke(a);
+            Do(() => { a(); return 0; });
         }
 
         public string Text(string name)

@@ -38,7 +38,7 @@ namespace DrariLix.Tests
         }
 
         [Fact]
-        public void Bad_ip_other_device_and_the_run_guards_start_nothing()
+        public void Bad_ip_silent_ip_other_device_and_the_run_guards_start_nothing()
         {
             using (FormHost host = new FormHost("1..2"))
             {
@@ -53,9 +53,11 @@ namespace DrariLix.Tests
                 Assert.Equal("CONNECT DUT's COM PORT", host.CloseMessageBox());
                 Assert.Equal("RUN", host.Text("BT_RUN_MP_TEST"));
 
+                host.Do(() => host.Get<TextBox>("TB_SERVER_IP").Text = "127.0.0.1");
+                host.Click("BT_CONNECT");
+                Assert.Equal("No DORRIBEX5020x", host.CloseMessageBox());
                 using (new StubHost("--model 3000"))
                 {
-                    host.Do(() => host.Get<TextBox>("TB_SERVER_IP").Text = "127.0.0.1");
                     host.Click("BT_CONNECT");
                     Assert.Equal("No DORRIBEX5020x", host.CloseMessageBox());
                     Assert.Equal("CONNECT", host.Text("BT_CONNECT"));

@@ -424,16 +424,15 @@ namespace DrariLix
         {
             char c = e.KeyChar;
 
-            // Once the box is full, keys are blocked. A later key that passes the filter below
-            // still leaves Handled set to true, because that branch sets nothing.
-            if (RTB_NSTRX_TESTER_TX_PL.TextLength >= (int)NUM_NSTRX_TESTER_PAYLOAD_SIZE.Value * 2)
+            // Once the box is full, keys are blocked, but for backspace and a key that types over
+            // a selection. A later key that passes the filter below still leaves Handled set to
+            // true, because that branch sets nothing.
+            if (RTB_NSTRX_TESTER_TX_PL.TextLength - RTB_NSTRX_TESTER_TX_PL.SelectionLength >= (int)NUM_NSTRX_TESTER_PAYLOAD_SIZE.Value * 2 && c != 0x08)
                 e.Handled = true;
 
-            // Hex digits, backspace, copy and paste are allowed. The range '%' to '(' also lets
-            // through % & ' ( .
+            // Hex digits, backspace, copy and paste are allowed.
             if ((c >= 'A' && c <= 'F') || /* Hex Uper Case        */
                 (c >= 'a' && c <= 'f') || /* Hex Lower Case        */
-                (c >= '%' && c <= '(') || /* %&'()                 */
                 (c >= '0' && c <= '9') || /* Digital               */
                   c == 0x08            || /* Backspace             */
                   c == 0x03            || /* CTRL+C                */

@@ -293,9 +293,9 @@ namespace DrariLix
                     char[] chars = new char[size];
                     System.Text.Decoder d = System.Text.Encoding.UTF8.GetDecoder();
                     int charLen = d.GetChars(rx_buff, 0, size, chars, 0);
-                    string receivedString = new string(chars);
+                    string receivedString = new string(chars, 0, charLen);
 
-                    string received = System.Text.Encoding.UTF8.GetString(rx_buff);
+                    string received = receivedString;
                     SetText(RTB_DORRIBEX_LOG, Color.Blue, received);
                     return received;
                 }
@@ -371,7 +371,9 @@ namespace DrariLix
                 }
                 catch (Exception ex_c)
                 {
+                    mySock?.Close();
                     TB_SERVER_IP.Enabled = true;
+                    MessageBox.Show(ex_c.Message);
                     return;
                 }
 
@@ -390,6 +392,7 @@ namespace DrariLix
                     }
                     catch (Exception ex_d)
                     {
+                        mySock.Close();
                         gSockStat = false;
                         STAT_BAR.Text = get_con_stat();
                     }
@@ -438,6 +441,7 @@ namespace DrariLix
                 }
                 catch
                 {
+                    mySock.Close();
                     gSockStat = false;
                     STAT_BAR.Text = get_con_stat();
                 }
@@ -523,9 +527,7 @@ namespace DrariLix
 
         public string query_dorribex_cmd(string cmd)
         {
-            // Zeroes the receive buffer before each query, because the reply is decoded from the
-            // whole buffer. Without this, bytes from an earlier, longer reply would trail the next
-            // one.
+            // Zeroes the receive buffer before each query. Only the bytes received are decoded.
             Array.Clear(rx_buff, 0, 1024);
             // The instrument command is newline-terminated. The newline is added only when the
             // caller left it out, so it is never doubled.
@@ -549,7 +551,7 @@ namespace DrariLix
                     try
                     {
                         SetText(RTB_DUT_LOG, Color.DarkBlue, cmd);
-                        serialPort1.WriteLine(cmd);
+                        serialPort1.Write(cmd);
                         // This is a fixed 200 ms wait, after which whatever has arrived is taken.
                         // A slower reply shows up in a later read, not in this result.
                         Thread.Sleep(200);
@@ -712,7 +714,9 @@ namespace DrariLix
 
                     }
                     catch (Exception ex_op)
-                    { }
+                    {
+                        MessageBox.Show(ex_op.Message);
+                    }
                 }
                 else
                 {
@@ -822,9 +826,8 @@ namespace DrariLix
             this.Invoke(new Action(() => DGRID_MFG.Rows.Clear()));
 
             query_dorribex_cmd("EXEC:NST:MFG:RUN");
-            enable_run_button();
-
             mp_testing_stop_flag = false;
+            enable_run_button();
 
             this.Invoke(new Action(() => LB_MFG_STAT.Text = ""));
 

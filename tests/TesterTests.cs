@@ -43,6 +43,7 @@ namespace DrariLix.Tests
             using (FormHost host = new FormHost("1..2"))
             {
                 host.Click("BT_CONNECT");
+                host.CloseMessageBox();
                 Assert.Equal("CONNECT", host.Text("BT_CONNECT"));
                 Assert.True(host.Do(() => host.Get<TextBox>("TB_SERVER_IP").Enabled));
 

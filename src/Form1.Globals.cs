@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Net.Sockets;
 using System.Windows.Forms;
 using System.IO.Ports;
-using System.Security.Cryptography;
 
 namespace DrariLix
 {

@@ -5,7 +5,6 @@ using System.Threading;
 using System.Windows.Forms;
 using System.IO.Ports;
 using System.Linq;
-using System.Media;
 
 namespace DrariLix
 {
@@ -115,7 +114,6 @@ namespace DrariLix
                     if (mp_testing_stop_flag) goto finish_nst_tx;
                     else
                     {
-                        query_read = "";
                         query_read = query_dorribex_cmd("READ:NST:RX:POW_NUM?");
                         try
                         {
@@ -328,7 +326,7 @@ namespace DrariLix
             // sent and 95 counted gives (100-95)/100 = 0.05. If the module counts more than were
             // sent, the value goes negative, so it is clamped to the range 0..1 on the next line.
             // A tester packet count of zero divides by zero and gives NaN or infinity.
-            double PER = ((double)dut_tx_pkt - rx_count) / (double)dut_tx_pkt;
+            double PER = ((double)dut_tx_pkt - rx_count) / dut_tx_pkt;
             PER = (PER < 0.0) ? 0.0 : ((PER > 1.0) ? 1.0 : PER);
             SetText(RTB_RESULT, Color.Blue, "\n\t\tMeasured PER  \t" + PER.ToString("F2"));
             SetText(RTB_RESULT, Color.Blue, "\n\n\t\tElapsed Time  \t" + Testing_time.ToString() + " ms\n");

@@ -293,9 +293,7 @@ namespace DrariLix
                     char[] chars = new char[size];
                     System.Text.Decoder d = System.Text.Encoding.UTF8.GetDecoder();
                     int charLen = d.GetChars(rx_buff, 0, size, chars, 0);
-                    string receivedString = new string(chars, 0, charLen);
-
-                    string received = receivedString;
+                    string received = new string(chars, 0, charLen);
                     SetText(RTB_DORRIBEX_LOG, Color.Blue, received);
                     return received;
                 }
@@ -339,13 +337,10 @@ namespace DrariLix
 
         string find_equip()
         {
-            string equip_model = "";
-
             string rxStr = query_dorribex_cmd("*IDN?");
             if (rxStr.Length > 0)
             {
-                equip_model = rxStr;
-                return equip_model;
+                return rxStr;
             }
             else
                 return "";
@@ -415,8 +410,6 @@ namespace DrariLix
                 // To send values of parameters to DORRIBEX equipment
                 gNST_params_configured = false;
 
-                //To set all values of NST and MFG parameters to DORRIBEX
-                gNST_params_configured = false;
                 // These flags make the next run resend all NST and MFG parameters to the newly
                 // connected instrument.
                 gSetAllParams2Tetser = true;
@@ -940,8 +933,7 @@ namespace DrariLix
 
                     string str_dut_sn = query_dorribex_cmd("READ:NST:MFG:DUT_INFO?");
 
-                    this.Invoke(new Action(() => LB_MFG_STAT.Text = "#" + (listCount + 1).ToString() + " POW=" + str_pow.ToString() + " PER=" + per_num.ToString()));
-                    DataTable dt = new DataTable();
+                    this.Invoke(new Action(() => LB_MFG_STAT.Text = "#" + (listCount + 1).ToString() + " POW=" + str_pow + " PER=" + per_num.ToString()));
 
                     this.Invoke(new Action(() =>
                     {

@@ -171,7 +171,7 @@ namespace DrariLix
             ResizeEnd += Form1_ResizeEnd;
             SizeChanged += Form1_SizeChanged;
             FormClosing += Form1_FormClosing;
-            TAB_MAIN.SelectedIndexChanged += tabControl1_SelectedIndexChanged;
+            TAB_MAIN.SelectedIndexChanged += TAB_MAIN_SelectedIndexChanged;
             TAB_NST_SUB.SelectedIndexChanged += TAB_NST_SUB_SelectedIndexChanged;
             NUM_NSTRX_TESTER_PAYLOAD_SIZE.ValueChanged += NUM_PAYLOAD_SIZE_ValueChanged;
             NUM_NSTRX_TESTER_PAYLOAD_SIZE.ValueChanged += NUM_TESTER_PAYLOAD_SIZE_ValueChanged_1;
@@ -182,7 +182,7 @@ namespace DrariLix
             NUM_NSTTX_DUT_TX_PKTS.ValueChanged += NUM_DUT_TX_PKTS_ValueChanged;
             NUM_NSTTX_CW_MEAS_INTV.ValueChanged += NUM_CW_MEAS_INTV_ValueChanged;
             NUM_PATH_LOSS.ValueChanged += NUM_PATH_LOSS_ValueChanged;
-            NUM_NST_TX_FREQ.ValueChanged += NUM__NST_TX_FREQ_ValueChanged;
+            NUM_NST_TX_FREQ.ValueChanged += NUM_NST_TX_FREQ_ValueChanged;
             NUM_NST_RX_FREQ.ValueChanged += NUM_NST_RX_FREQ_ValueChanged;
             NUM_MFG_FREQ.ValueChanged += NUM_MFG_FREQ_ValueChanged;
             NUM_MFG_TX_POW.ValueChanged += NUM_MFG_TX_POW_ValueChanged;

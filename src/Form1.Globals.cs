@@ -29,8 +29,7 @@ namespace DrariLix
         private static int MFG_DUMMY = 7;
 
         /// <summary>
-        /// These three values are not states; they share the MFG_ prefix but sit in a separate
-        /// group.
+        /// Not states: the MFG grid's power, PER and verdict columns, which are coloured by result.
         /// </summary>
         private static int MFG_POW_POS = 3;
         private static int MFG_PER_POS = 4;

@@ -341,8 +341,8 @@ namespace DrariLix
         }
 
         /// <summary>
-        /// Controls are touched through Invoke because the tests call these helpers from a thread
-        /// other than the UI thread.
+        /// Controls are touched through Invoke because the test routines call these helpers from
+        /// the worker thread, not the UI thread.
         /// </summary>
         public void enable_run_button()
         {

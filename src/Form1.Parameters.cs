@@ -66,7 +66,7 @@ namespace DrariLix
         /// Switching the main view forces every parameter to be re-sent, not only the ones whose
         /// flags are set.
         /// </summary>
-        private void tabControl1_SelectedIndexChanged(object sender, EventArgs e)
+        private void TAB_MAIN_SelectedIndexChanged(object sender, EventArgs e)
         {
             gMfgNst_changed_flag = true;
             gSetAllParams2Tetser = true;
@@ -316,7 +316,7 @@ namespace DrariLix
         /// receive value raises its own handler, which stops because both are now in one band. The
         /// value must lie inside the receive control's range, or NumericUpDown throws.
         /// </summary>
-        private void NUM__NST_TX_FREQ_ValueChanged(object sender, EventArgs e)
+        private void NUM_NST_TX_FREQ_ValueChanged(object sender, EventArgs e)
         {
             gNstTx_Numfreq_changed_flag = true;
             nNstTx_Freq_jumped_flag = false;

@@ -830,7 +830,7 @@ namespace DrariLix
             string str_per = "";
             string str_time = "";
             int sameDataCount = 0;
-            int mfvState = MFG_IDLE;
+            int mfgState = MFG_IDLE;
 
             //test start
             while (true)
@@ -858,18 +858,18 @@ namespace DrariLix
                     if (rxStr.Contains("STOP"))
                     {
                         this.Invoke(new Action(() => LB_MFG_STAT.Text = "STOP"));
-                        mfvState = MFG_STOP;
+                        mfgState = MFG_STOP;
                         break;
                     }
                     else if (rxStr.Contains("BUSY"))
                     {
                         this.Invoke(new Action(() => LB_MFG_STAT.Text = "BUSY"));
-                        mfvState = MFG_BUSY;
+                        mfgState = MFG_BUSY;
                     }
                     else if (rxStr.Contains("WAIT_REPORT"))
                     {
                         this.Invoke(new Action(() => LB_MFG_STAT.Text = "WAIT_REPORT"));
-                        mfvState = MFG_WAIT_R;
+                        mfgState = MFG_WAIT_R;
                     }
                     else if (rxStr.Contains("IDLE"))
                     {
@@ -877,7 +877,7 @@ namespace DrariLix
                         // IDLE records no row. The outer loop starts timing again and waits for
                         // the next device.
                         sameDataCount = 0;
-                        mfvState = MFG_IDLE;
+                        mfgState = MFG_IDLE;
                         break;
                     }
                     else if (rxStr.Contains("PASS"))
@@ -886,26 +886,26 @@ namespace DrariLix
                         // A sameDataCount of 1 marks a verdict that must be written to the grid
                         // exactly once.
                         sameDataCount = 1;
-                        mfvState = MFG_PASS;
+                        mfgState = MFG_PASS;
                         break;
                     }
                     else if (rxStr.Contains("FAIL"))
                     {
                         this.Invoke(new Action(() => LB_MFG_STAT.Text = "FAIL"));
                         sameDataCount = 1;
-                        mfvState = MFG_FAIL;
+                        mfgState = MFG_FAIL;
                         break;
                     }
                     else if (rxStr.Contains("TIME_OUT"))
                     {
                         this.Invoke(new Action(() => LB_MFG_STAT.Text = "TIME_OUT"));
                         sameDataCount = 1;
-                        mfvState = MFG_TO;
+                        mfgState = MFG_TO;
                         break;
                     }
                 }
 
-                if (mfvState == MFG_STOP)
+                if (mfgState == MFG_STOP)
                     break;
 
                 if (sameDataCount == 1)
@@ -937,7 +937,7 @@ namespace DrariLix
 
                     this.Invoke(new Action(() =>
                     {
-                        if (mfvState == MFG_TO)
+                        if (mfgState == MFG_TO)
                         {
                             // A time-out row shows dashes in place of power and PER.
                             DGRID_MFG.Rows.Add(new object[] { listCount, str_time, str_dut_sn, "---", "---", "TIME OUT" });

@@ -12,29 +12,28 @@ using Xunit;
 namespace DrariLix.Tests
 {
     /// <summary>
-    /// Runs the real Form1 with its own message loop on a thread of the test, in a working folder
-    /// of the test's own (the ini file and the stand-in's port link live there), and drives it
-    /// through Invoke.
+    /// Runs the real Form1 on the message loop of one window thread that all the tests share, in a
+    /// working folder of the test's own (the ini file and the stand-in's port link live there),
+    /// and drives it through Invoke. One thread for every window, because Mono's X11 driver lets a
+    /// thread's loop read the window events of another thread's controls, which the cross-thread
+    /// check below then refuses.
     /// </summary>
     public sealed class FormHost : IDisposable
     {
         public static readonly string Root;
+        private static Control ui;
         public Form1 Form;
-        private readonly Thread ui;
 
         public FormHost(string ipAddr = "127.0.0.1")
         {
             File.WriteAllText("dorribex_cmder.ini", "[DORRIBEX]\nIPADDR=" + ipAddr + "\n");
             ManualResetEvent shown = new ManualResetEvent(false);
-            ui = new Thread(() =>
+            ui.BeginInvoke(new Action(() =>
             {
                 Form = new Form1();
                 Form.Shown += (s, e) => shown.Set();
-                Application.Run(Form);
-            });
-            ui.SetApartmentState(ApartmentState.STA);
-            ui.IsBackground = true;
-            ui.Start();
+                Form.Show();
+            }));
             Assert.True(shown.WaitOne(20000), "the window did not open");
         }
 
@@ -46,6 +45,20 @@ namespace DrariLix.Tests
             while (!Directory.Exists(Path.Combine(Root, "src")))
                 Root = Path.GetDirectoryName(Root.TrimEnd('/'));
             Environment.CurrentDirectory = Directory.CreateDirectory(Path.Combine(Root, "tests", "work")).FullName;
+            ManualResetEvent ready = new ManualResetEvent(false);
+            Control pump = null;
+            Thread thread = new Thread(() =>
+            {
+                pump = new Control();
+                pump.CreateControl();
+                ready.Set();
+                Application.Run();
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.IsBackground = true;
+            thread.Start();
+            ready.WaitOne();
+            ui = pump;
         }
 
         public T Get<T>(string name) where T : Control
@@ -107,9 +120,8 @@ namespace DrariLix.Tests
 
         public void Dispose()
         {
-            if (ui.IsAlive)
-                Form.BeginInvoke(new Action(Form.Close));
-            ui.Join(20000);
+            if (!Form.IsDisposed)
+                Do(Form.Close);
         }
     }
 }

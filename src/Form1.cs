@@ -286,8 +286,8 @@ namespace DrariLix
                 }
 
                 // When every attempt fails, an empty string is returned. Callers treat an empty
-                // string as no reply, for example find_equip and the Length checks before
-                // double.Parse.
+                // string as no reply, for example the *IDN? check on CONNECT and the Length checks
+                // before double.Parse.
                 if (size != 0)
                 {
                     char[] chars = new char[size];
@@ -337,13 +337,7 @@ namespace DrariLix
 
         string find_equip()
         {
-            string rxStr = query_dorribex_cmd("*IDN?");
-            if (rxStr.Length > 0)
-            {
-                return rxStr;
-            }
-            else
-                return "";
+            return query_dorribex_cmd("*IDN?");
         }
 
         private void BT_CONNECT_Click(object sender, EventArgs e)
